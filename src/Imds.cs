@@ -20,7 +20,8 @@ namespace RaltaLio {
 // THE VALUE. IMDSv2 first: PUT /latest/api/token for a token, then GET /latest/meta-data/instance-id
 // carrying it. IMDSv1 is the fallback, for an instance not set to require a token: GET with no header at all.
 //
-// THE ADDRESS. Always 169.254.169.254, never through a proxy.
+// THE ADDRESS. 169.254.169.254, or the base URL in the environment variable RALTALIO_IMDS when it
+// is set; never through a proxy.
 //
 // ERRORS. A request that fails is not retried here; a failed reading is asked again only after
 // RetryAfterFailure.
@@ -143,7 +144,7 @@ public sealed class Imds : IInstanceIdentity {
     // One request to the metadata service, nothing else - no proxy consulted; a status other than 200
     // raises a WebException. ASCII is decoded: an instance id is nothing but ASCII.
     private static string Http(string method, string path, string header, string value) {
-        HttpWebRequest req = (HttpWebRequest)WebRequest.Create(BaseUrl + path);
+        HttpWebRequest req = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("RALTALIO_IMDS") ?? BaseUrl) + path);
         req.Method = method;
         req.Proxy = null;                                             // never the machine's: see above
         req.Timeout = TimeoutMs;
