@@ -69,5 +69,18 @@ namespace RaltaLio.Tests {
                 Environment.SetEnvironmentVariable("windir", windir);
             }
         }
+
+        [Fact]
+        public void HandOverAndTakeBackReachTheEndpoint() {
+            string state = Path.Combine(Temp.Folder(), "endpoint.json");
+            using (var endpoint = new Server("endpoint.py", "--state", state)) {
+                var u = new Updater(new Paths(Temp.Folder()), new Config(), new EndpointClient(endpoint.Url),
+                                    new Imds((m, p, h, v) => m == "PUT" ? "token" : Server.InstanceId));
+                Assert.True(u.HandOverToCustomer());
+                Assert.Equal("customer-managed", (string)Json.Parse(File.ReadAllText(state))[Server.InstanceId]);
+                u.TakeBack();
+                Assert.Equal("norlanor-managed", (string)Json.Parse(File.ReadAllText(state))[Server.InstanceId]);
+            }
+        }
     }
 }
