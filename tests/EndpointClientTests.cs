@@ -5,13 +5,19 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Pkcs;
 using Xunit;
 
 namespace RaltaLio.Tests {
 
+    [Collection("Process")]
     public class EndpointClientTests {
 
         [Fact]
@@ -57,6 +63,38 @@ namespace RaltaLio.Tests {
                 serve.Wait();
                 return e;
             } finally { listener.Close(); }
+        }
+
+        [Fact]
+        public void AServerOutsideThePinnedRootsIsRefused() {
+            var root = Certs.Root();
+            var leaf = Certs.Make("CN=127.0.0.1", Certs.Key(2), root, false, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(30), "127.0.0.1", "ip:127.0.0.1");
+            var pfx = new Pkcs12StoreBuilder().Build();
+            pfx.SetKeyEntry("leaf", new AsymmetricKeyEntry(leaf.Key.Private), new[] { new X509CertificateEntry(leaf.Cert), new X509CertificateEntry(root.Cert) });
+            var bytes = new MemoryStream();
+            pfx.Save(bytes, "pw".ToCharArray(), new Org.BouncyCastle.Security.SecureRandom());
+            var cert = new X509Certificate2(bytes.ToArray(), "pw");
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string logs = Temp.Folder(), folder = Log.Folder;
+            Log.Folder = logs;
+            try {
+                var serve = Task.Run(() => {
+                    using (var client = listener.AcceptTcpClient())
+                    using (var tls = new SslStream(client.GetStream())) {
+                        try { tls.AuthenticateAsServer(cert, false, SslProtocols.Tls12, false); } catch (Exception) { }
+                    }
+                });
+                var e = Assert.Throws<EndpointException>(() =>
+                    new EndpointClient("https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/").Post("call", new JObject()));
+                serve.Wait();
+                Assert.Equal(0, e.Status);
+                Assert.Contains("endpoint certificate refused: no path from CN=Test Root", File.ReadAllText(Directory.GetFiles(logs)[0]));
+            } finally {
+                Log.Folder = folder;
+                listener.Stop();
+            }
         }
     }
 }
