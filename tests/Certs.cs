@@ -5,7 +5,6 @@
  */
 using System;
 using System.Linq;
-using System.Net;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -63,7 +62,7 @@ namespace RaltaLio.Tests {
             return new Issued { Cert = g.Generate(new Asn1SignatureFactory("SHA256WITHRSA", signer, Random)), Key = key };
         }
 
-        /// <summary>A leaf under issuer for hostname, valid from a day ago for the given days.</summary>
+        /// <summary>A leaf under issuer named by subject, valid from a day ago for the given days.</summary>
         public static Issued Leaf(Issued issuer, string subject, AsymmetricCipherKeyPair key, int days, params string[] dns) {
             return Make(subject, key, issuer, false, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(days), dns);
         }
