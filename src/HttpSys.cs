@@ -63,6 +63,13 @@ namespace RaltaLio
                     current = new Binding { IpPort = ipPort };
                     bindings[ipPort] = current;
                 }
+                else if (key.Equals("Hostname", StringComparison.OrdinalIgnoreCase)
+                         || key.Equals("Central Certificate Store", StringComparison.OrdinalIgnoreCase))
+                {
+                    // A hostname (SNI) or central-store binding is not kept, and its lines must not
+                    // reach the address binding before it.
+                    current = null;
+                }
                 else if (current != null && key.Equals("Certificate Hash", StringComparison.OrdinalIgnoreCase))
                 {
                     // The hash is lowercased so that stored hashes compare equal whatever case

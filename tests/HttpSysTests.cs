@@ -37,14 +37,17 @@ namespace RaltaLio.Tests {
                 "    IP:port                      : 0.0.0.0:443\r\n    Certificate Hash             : AB12\r\n" +
                 "    Application ID               : " + AppId + "\r\n    Certificate Store Name       : My\r\n\r\n" +
                 "    IP:port                      : [::]:16000\r\n    Certificate Hash             : cd34\r\n" +
-                "    Application ID               : " + AppId + "\r\n    Certificate Store Name       : (null)\r\n";
+                "    Application ID               : " + AppId + "\r\n    Certificate Store Name       : (null)\r\n\r\n" +
+                "    Hostname:port                : fm.example.org:443\r\n    Certificate Hash             : ef56\r\n" +
+                "    Application ID               : " + AppId + "\r\n    Certificate Store Name       : WebHosting\r\n";
             var b = HttpSys.Parse(text);
             Assert.Equal(2, b.Count);
             Assert.Equal("ab12", b["0.0.0.0:443"].Hash);
             Assert.Equal(AppId, b["0.0.0.0:443"].AppId);
             Assert.Equal("My", b["0.0.0.0:443"].Store);
             Assert.Equal("[::]:16000", b["[::]:16000"].IpPort);
-            Assert.Equal("cd34", b["[::]:16000"].Hash);
+            Assert.Equal("cd34", b["[::]:16000"].Hash);              // not the SNI binding's after it
+            Assert.Equal("(null)", b["[::]:16000"].Store);
         }
 
         [Fact]
