@@ -4,7 +4,8 @@
  * WindowsService on any service by name, reading the state out of sc.exe's text. Management keeps
  * the choice in a registry flag that is read without the lock. Handing over sets the flag,
  * disables the service and stops it, and only then sweeps validation files under MachineLock.
- * Taking back clears the flag, runs TakeBack under the lock and re-enables the service.
+ * Taking back runs TakeBack under the lock, and only then clears the flag and re-enables the
+ * service.
  */
 using System;
 using System.IO;
@@ -198,17 +199,18 @@ namespace RaltaLio
         // Taking SSL support back is the other direction: only ever an explicit, confirmed action.
         public static void NorlanorManages(Paths paths)
         {
-            // The flag is cleared before the lock is asked for, and the lock's result is not
-            // checked.
+            // The flag is cleared only once the take-back has run under the lock. When the lock is
+            // not obtained, or the take-back throws, it stays set and nothing is turned back on, so
+            // choosing again does the take-back.
             if (CustomerManaged)
             {
-                CustomerManaged = false;
-                MachineLock.Run(TimeSpan.FromMinutes(2), () =>
+                if (MachineLock.Run(TimeSpan.FromMinutes(2), () =>
                 {
                     var u = new Updater(paths, Config.Load(), null, Imds.Machine);
                     u.TakeBack();
+                    CustomerManaged = false;
                     return "";
-                });
+                }) == null) return;
             }
             // Without a registered service there is nothing to set back on.
             if (!ServiceControl.Exists) return;

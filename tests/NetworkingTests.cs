@@ -72,5 +72,20 @@ namespace RaltaLio.Tests {
                 Assert.Equal("RUNNING auto", Service(ServiceControl.Name));
             }
         }
+
+        [Fact]
+        public void ATakeBackThatThrowsIsLeftForARetry() {
+            using (Env.Stubs())
+            using (var registry = new RegistryScope(Config.KeyPath)) {
+                Install(ServiceControl.Name, "STOPPED disabled");
+                using (var k = registry.Open(true)) k.SetValue("CustomerManaged", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                var paths = new Paths(Temp.Folder());
+                File.WriteAllText(paths.State, "{");
+
+                Assert.ThrowsAny<Newtonsoft.Json.JsonException>(() => Management.NorlanorManages(paths));
+                Assert.True(Management.CustomerManaged);
+                Assert.Equal("STOPPED disabled", Service(ServiceControl.Name));
+            }
+        }
     }
 }
