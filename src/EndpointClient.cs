@@ -78,15 +78,21 @@ namespace RaltaLio
             }
             catch (WebException e) when (e.Response as HttpWebResponse != null)
             {
-                // An HTTP error such as 503 becomes "call answered HTTP 503", with Status 503.
-                var h = (HttpWebResponse)e.Response;
-                throw new EndpointException(call + " answered HTTP " + (int)h.StatusCode, (int)h.StatusCode, e);
+                // An HTTP error such as 503 becomes "call answered HTTP 503", with Status 503. The
+                // error response is disposed, which frees its connection.
+                using (var h = (HttpWebResponse)e.Response)
+                    throw new EndpointException(call + " answered HTTP " + (int)h.StatusCode, (int)h.StatusCode, e);
             }
             catch (WebException e)
             {
                 // No HTTP response at all, such as a timeout or name failure, so Status is 0 and
                 // the WebException status is named.
                 throw new EndpointException(call + ": " + e.Status + " " + e.Message, 0, e);
+            }
+            catch (IOException e)
+            {
+                // The connection failed while the request or the answer was being sent or read.
+                throw new EndpointException(call + ": " + e.Message, 0, e);
             }
             catch (Newtonsoft.Json.JsonException e)
             {
