@@ -9,14 +9,8 @@
  */
 using System;
 using System.IO;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
-using Newtonsoft.Json.Linq;
-using Org.BouncyCastle.X509;
 
 namespace RaltaLio
 {

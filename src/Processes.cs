@@ -3,7 +3,6 @@
  * stdout and stderr merged into one text. Quote builds the command line from the arguments and Run
  * drives the process. Redact masks the given secrets in the captured text before it is returned.
  */
-using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
