@@ -84,7 +84,7 @@ public static class Keys {
         using (StringReader sr = new StringReader(pem)) {
             // A null passphrase gives the reader no password finder, which suits an unencrypted
             // PEM.
-            Org.BouncyCastle.OpenSsl.PemReader r = new Org.BouncyCastle.OpenSsl.PemReader(sr, passphrase == null ? null : new Password(passphrase));
+            PemReader r = new PemReader(sr, passphrase == null ? null : new Password(passphrase));
             object o = r.ReadObject();
             // The traditional RSA PRIVATE KEY form reads as a pair; a PKCS#8 key reads as private
             // parameters alone, and its CRT form already holds the modulus and public exponent
@@ -145,7 +145,7 @@ public static class Keys {
 
     private static string Write(object o) {
         using (StringWriter sw = new StringWriter()) {
-            Org.BouncyCastle.OpenSsl.PemWriter w = new Org.BouncyCastle.OpenSsl.PemWriter(sw);
+            PemWriter w = new PemWriter(sw);
             // A generator goes through its own overload so that the encrypted form it builds is
             // written; any other object is encoded according to its type.
             if (o is Org.BouncyCastle.Utilities.IO.Pem.PemObjectGenerator g) w.WriteObject(g);

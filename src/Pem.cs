@@ -91,7 +91,7 @@ public static class Pem {
     // The dNSName SANs.
     public static List<string> DnsNames(X509Certificate c) {
         List<string> names = new List<string>();
-        Org.BouncyCastle.Asn1.Asn1OctetString ext = c.GetExtensionValue(X509Extensions.SubjectAlternativeName);
+        Asn1OctetString ext = c.GetExtensionValue(X509Extensions.SubjectAlternativeName);
         if (ext == null) return names;
         // Only dNSName entries are kept, lowercased so they compare with lowercased hostnames; IP,
         // email and other kinds are skipped, and a certificate with no SAN extension gives an
@@ -110,7 +110,7 @@ public static class Pem {
     // The timestamp's iso form: 2017-05-05T12:34:56+00:00.
     public static string Iso(DateTime utc) {
         // The apostrophes make T a literal, and zzz on a zero offset writes +00:00.
-        return new DateTimeOffset(DateTime.SpecifyKind(utc, DateTimeKind.Utc)).ToString("yyyy-MM-dd\u0027T\u0027HH:mm:sszzz");
+        return new DateTimeOffset(DateTime.SpecifyKind(utc, DateTimeKind.Utc)).ToString("yyyy-MM-dd'T'HH:mm:sszzz");
     }
 
     public static bool IsNorlanorWildcard(X509Certificate c) {
@@ -153,16 +153,16 @@ public static class Pem {
         why = null;
         // Only the leaf's dates are checked; its own basic constraints are not.
         if (!ValidAt(leaf, nowUtc)) { why = "leaf not valid now"; return false; }
-        Org.BouncyCastle.X509.X509Certificate cur = leaf;
+        X509Certificate cur = leaf;
         // At each level the roots are tried before the intermediates, so a root that signed cur
         // ends the walk at once; 8 levels are examined, which allows up to 7 intermediates between
         // leaf and root.
         for (int depth = 0; depth < 8; depth++) {
-            foreach (Org.BouncyCastle.X509.X509Certificate r in roots)
+            foreach (X509Certificate r in roots)
                 if (cur.IssuerDN.Equivalent(r.SubjectDN) && ValidAt(r, nowUtc) && SignedBy(cur, r))
                     return true;
-            Org.BouncyCastle.X509.X509Certificate up = null;
-            foreach (Org.BouncyCastle.X509.X509Certificate i in chain)
+            X509Certificate up = null;
+            foreach (X509Certificate i in chain)
                 if (!i.Equals(cur) && cur.IssuerDN.Equivalent(i.SubjectDN)
                     && i.GetBasicConstraints() >= 0 && ValidAt(i, nowUtc) && SignedBy(cur, i)) { up = i; break; }
             if (up == null) { why = "no path from " + cur.SubjectDN + " to a carried root"; return false; }
@@ -174,13 +174,13 @@ public static class Pem {
         return false;
     }
 
-    private static bool ValidAt(Org.BouncyCastle.X509.X509Certificate c, DateTime nowUtc) {
+    private static bool ValidAt(X509Certificate c, DateTime nowUtc) {
         // Both ends are inclusive; DateTime comparison ignores Kind, so nowUtc must already be
         // UTC.
         return c.NotBefore <= nowUtc && nowUtc <= c.NotAfter;
     }
 
-    private static bool SignedBy(Org.BouncyCastle.X509.X509Certificate c, Org.BouncyCastle.X509.X509Certificate issuer) {
+    private static bool SignedBy(X509Certificate c, X509Certificate issuer) {
         // Any exception from verification, a key of the wrong type included, counts as not signed.
         try { c.Verify(issuer.GetPublicKey()); return true; } catch { return false; }
     }

@@ -270,7 +270,7 @@ namespace RaltaLio {
         static bool SameHost(string signed, string ours) {
             // Both sides must be non-empty, so two missing hostnames never count as the same host.
             return !string.IsNullOrEmpty(signed) && !string.IsNullOrEmpty(ours) &&
-                   string.Equals(signed, ours, System.StringComparison.OrdinalIgnoreCase);
+                   string.Equals(signed, ours, StringComparison.OrdinalIgnoreCase);
         }
 
         static byte[] Base64(JToken t, int max, string name, out string why) {
@@ -376,7 +376,7 @@ namespace RaltaLio {
             // An empty list passes; at most 10 entries are allowed.
             if (files.Count > MaxValidationFiles) return files.Count + " files, more than " + MaxValidationFiles;
             // Two entries for one path are two conflicting answers.
-            var seen = new HashSet<string>(System.StringComparer.Ordinal);
+            var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var t in files) {
                 var f = t as JObject;
                 if (f == null) return "a file is not an object";
