@@ -186,7 +186,7 @@ namespace RaltaLio
                 // standing where a folder is expected.
                 foreach (string folder in new[] { root, Path.Combine(root, WellKnown), expected })
                     if (IsLink(folder)) { why = $"{folder} is a junction or symbolic link"; return null; }
-                else if (File.Exists(folder)) { why = $"{folder} is a file, not a folder"; return null; }
+                    else if (File.Exists(folder)) { why = $"{folder} is a file, not a folder"; return null; }
                 // The target itself must not be a link either, or the write would land wherever it
                 // points.
                 if (IsLink(file)) { why = $"{file} is a junction or symbolic link"; return null; }
