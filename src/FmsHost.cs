@@ -281,7 +281,6 @@ namespace RaltaLio
                         Root + @"Logs\Event.log"
                     }
                     .Where(File.Exists)
-                    .ToList()
                     .OrderByDescending(File.GetLastWriteTimeUtc)
                     .FirstOrDefault();
             }
@@ -496,7 +495,7 @@ namespace RaltaLio
         /// being busy.
         /// </summary>
         public static string BackupBusy(string path, DateTimeOffset now, TimeSpan? dueWithin,
-                                        TimeZoneInfo zone, long maxBytes = 8L * 1024 * 1024)
+                                        TimeZoneInfo zone, long maxBytes = BackupLogBytes)
         {
             if (path == null || !File.Exists(path))
             {

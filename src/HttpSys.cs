@@ -116,7 +116,7 @@ namespace RaltaLio
                 store.Open(OpenFlags.ReadOnly);
                 var found = store.Certificates.Find(X509FindType.FindByThumbprint, hash, false);
                 // The first match is used. Its NotAfter is in local time and is converted to UTC.
-                return found.Count > 0 ? (DateTime?)found[0].NotAfter.ToUniversalTime() : null;
+                return found.Count > 0 ? found[0].NotAfter.ToUniversalTime() : null;
             }
             finally
             {

@@ -171,7 +171,7 @@ namespace RaltaLio
                 // Three endings: the lock was not obtained (the files go when the service stops),
                 // the sweep succeeded (no extra text), or the sweep left a file (where to find its
                 // name).
-                return warning + (removed == null ? " " + ValidationFilesWhenStopped : (removed is bool && (bool)removed ? "" : " " + ValidationFilesLeft(paths)));
+                return warning + (removed == null ? " " + ValidationFilesWhenStopped : (removed is bool swept && swept ? "" : " " + ValidationFilesLeft(paths)));
             }
             // The service is stopped; a null from the lock means another holder kept it past two
             // minutes, and the long message is returned instead.

@@ -108,7 +108,7 @@ namespace RaltaLio
         {
             DateTimeOffset v;
             return DateTimeOffset.TryParseExact(s, InstantFormats, CultureInfo.InvariantCulture,
-                                                DateTimeStyles.AssumeUniversal, out v) ? v : (DateTimeOffset?)null;
+                                                DateTimeStyles.AssumeUniversal, out v) ? v : null;
         }
 
         // K reads Z, an offset such as +02:00, or nothing; FFFFFFF reads a fraction or nothing.
