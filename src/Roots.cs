@@ -35,8 +35,7 @@ namespace RaltaLio {
             // Roots.isrg-root-x1.crt. Only the first certificate in the PEM text is kept.
             using (var stream = typeof(Roots).Assembly.GetManifestResourceStream("Roots." + name + ".crt")) {
                 using (var reader = new StreamReader(stream)) {
-                    var pem = reader.ReadToEnd();
-                    return Pem.First(pem);
+                    return Pem.First(reader.ReadToEnd());
                 }
             }
         }

@@ -120,7 +120,7 @@ namespace RaltaLio {
                 // message, and only when it has the form of a SHA-256, so arbitrary text is never
                 // echoed.
                 var claimed = env["keyId"];
-                var id = claimed?.Type == JTokenType.String ? (string)env["keyId"] : null;
+                var id = claimed?.Type == JTokenType.String ? (string)claimed : null;
                 detail = "does not verify against any built-in answer key"
                        + (id != null && Sha256Hex.IsMatch(id) ? " (signed with " + id.ToUpperInvariant() + ")" : "");
                 return null;
